@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Management.Automation;
-using galdalor.Cmdlets;
 using System.Collections;
 using System.Diagnostics;
 using System.IO;
