@@ -18,6 +18,8 @@ namespace System.Management
             { "MPIO_WMI_METHODS", new[] { "SetDSMCounters" } }
         };
 
+        private static readonly Dictionary<string, int> PathStates = new Dictionary<string, int> { { "setenabled", 2 }, { "setdisabled", 6 }, { "setactive", 1 }, { "setpassive", 2 } };
+
         /// <summary>Fails, as WMI does, for a method that the class doesn't have.</summary>
         internal static void Check(string className, string methodName)
         {
@@ -100,10 +102,9 @@ namespace System.Management
                     }
                 }
             }
-            Dictionary<string, int> states = new Dictionary<string, int> { { "setenabled", 2 }, { "setdisabled", 6 }, { "setactive", 1 }, { "setpassive", 2 } };
-            if (states.ContainsKey(method))
+            if (PathStates.TryGetValue(method, out int state))
             {
-                path["PathState"] = states[method];
+                path["PathState"] = state;
             }
             return Success;
         }
@@ -112,6 +113,7 @@ namespace System.Management
         private static void SetLoadBalancePolicy(IEnumerable<ManagementObject> lun, ManagementBaseObject policy)
         {
             uint number = Convert.ToUInt32(policy["LoadBalancePolicy"]);
+            ManagementBaseObject[] givenPaths = (ManagementBaseObject[])policy["DSM_Paths"];
             foreach (ManagementObject o in lun)
             {
                 if (Cim.Same(o.ClassName, "DSM_QueryLBPolicy"))
@@ -124,7 +126,7 @@ namespace System.Management
                     current["LoadBalancePolicy"] = number;
                     foreach (ManagementBaseObject entry in (ManagementBaseObject[])current["DSM_Paths"])
                     {
-                        ManagementBaseObject given = ((ManagementBaseObject[])policy["DSM_Paths"]).FirstOrDefault(p => Convert.ToUInt64(p["DsmPathId"]) == Convert.ToUInt64(entry["DsmPathId"]));
+                        ManagementBaseObject given = givenPaths.FirstOrDefault(p => Convert.ToUInt64(p["DsmPathId"]) == Convert.ToUInt64(entry["DsmPathId"]));
                         if (given != null)
                         {
                             entry["PrimaryPath"] = given["PrimaryPath"];
