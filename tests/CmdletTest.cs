@@ -21,8 +21,9 @@ namespace galdalor.Tests
         protected const string Disk2Serial = "HnSfA4WVLCjv";
 
         protected readonly string Repository = Path.GetTempFileName();
-        protected List<string> Errors = new List<string>();
-        protected List<string> Verbose = new List<string>();
+        /// <summary>The errors and verbose lines of every script that the test ran.</summary>
+        protected readonly List<string> Errors = new List<string>();
+        protected readonly List<string> Verbose = new List<string>();
 
         protected CmdletTest()
         {
@@ -44,8 +45,8 @@ namespace galdalor.Tests
                 ps.AddCommand("Import-Module").AddParameter("Name", typeof(DormedorCommmandBase).Assembly.Location).Invoke();
                 ps.Commands.Clear();
                 List<PSObject> output = ps.AddScript("$VerbosePreference = 'Continue'; " + script).Invoke().Where(o => !(o.BaseObject is string)).ToList();
-                Errors = ps.Streams.Error.Select(e => e.Exception.Message).ToList();
-                Verbose = ps.Streams.Verbose.Select(v => v.Message).ToList();
+                Errors.AddRange(ps.Streams.Error.Select(e => e.Exception.Message));
+                Verbose.AddRange(ps.Streams.Verbose.Select(v => v.Message));
                 return output;
             }
         }
