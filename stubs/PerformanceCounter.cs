@@ -5,7 +5,7 @@ using System.IO;
 
 namespace System.Diagnostics
 {
-    public class PerformanceCounter
+    public class PerformanceCounter : ComponentModel.Component
     {
         public PerformanceCounter(string categoryName, string counterName)
         {

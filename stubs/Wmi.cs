@@ -204,7 +204,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> items;
 
@@ -221,6 +221,11 @@ namespace System.Management
         public IEnumerator GetEnumerator()
         {
             return items.GetEnumerator();
+        }
+
+        /// <summary>The items were read whole from the file, so there is no enumerator to release.</summary>
+        public void Dispose()
+        {
         }
     }
 

@@ -282,7 +282,7 @@ namespace galdalor
                                 WriteVerbose("ticks: " + pathError.ticks);
                                 pathError.TimeStamp = new DateTime((long)ticks);
 
-                                PerformanceCounter upTime = new PerformanceCounter("System", "System Up Time");
+                                using PerformanceCounter upTime = new PerformanceCounter("System", "System Up Time");
                                 upTime.NextValue();
                                 System.TimeSpan uTicks = TimeSpan.FromSeconds(upTime.NextValue());
                                 DateTime boottime = DateTime.Now.Subtract(uTicks);

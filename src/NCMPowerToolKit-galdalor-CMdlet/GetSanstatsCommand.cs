@@ -258,7 +258,7 @@ namespace galdalor
                 }
                 catch (Exception ex)
                 {
-                    WriteVerbose("Caught exception " + ex.Message + " while iterating through lun objects");
+                    WriteError(new ErrorRecord(ex, "Caught exception " + ex.Message + " while iterating through lun objects", ErrorCategory.ReadError, this));
                     return;
                 }
             }

@@ -72,7 +72,7 @@ namespace galdalor
                             string Vendor = Utility.GetPropertyValue<string>(objDrive, "Model");
                             if (String.IsNullOrEmpty(Vendor))
                             {
-                                return;
+                                continue;
                             }
                             if (objColl.Count == 0 && Regex.IsMatch(Vendor, @"GALDALOR\s+", RegexOptions.IgnoreCase))
                             {
@@ -84,6 +84,7 @@ namespace galdalor
 
                             foreach (ManagementObject obj in objColl)
                             {
+                                match = false;
                                 if (SerialNumber != null && SerialNumber.Equals(Utility.GetPropertyValue<string>(obj, "SerialNumber")))
                                 {
                                     match = true;

@@ -407,14 +407,17 @@ namespace galdalor
                     {
                         WriteWarning("TargetIPv6Address Not found");
                     }
-                    path.TargetAdapter = targetip6Address[0].ToString("X2") + targetip6Address[1].ToString("X2") + ":" +
-                        targetip6Address[2].ToString("X2") + targetip6Address[3].ToString("X2") + ":" +
-                        targetip6Address[4].ToString("X2") + targetip6Address[5].ToString("X2") + ":" +
-                        targetip6Address[6].ToString("X2") + targetip6Address[7].ToString("X2") + ":" +
-                        targetip6Address[8].ToString("X2") + targetip6Address[9].ToString("X2") + ":" +
-                        targetip6Address[10].ToString("X2") + targetip6Address[11].ToString("X2") + ":" +
-                        targetip6Address[12].ToString("X2") + targetip6Address[13].ToString("X2") + ":" +
-                        targetip6Address[14].ToString("X2") + targetip6Address[15].ToString("X2");
+                    if (targetip6Address != null && targetip6Address.Length == 16)
+                    {
+                        path.TargetAdapter = targetip6Address[0].ToString("X2") + targetip6Address[1].ToString("X2") + ":" +
+                            targetip6Address[2].ToString("X2") + targetip6Address[3].ToString("X2") + ":" +
+                            targetip6Address[4].ToString("X2") + targetip6Address[5].ToString("X2") + ":" +
+                            targetip6Address[6].ToString("X2") + targetip6Address[7].ToString("X2") + ":" +
+                            targetip6Address[8].ToString("X2") + targetip6Address[9].ToString("X2") + ":" +
+                            targetip6Address[10].ToString("X2") + targetip6Address[11].ToString("X2") + ":" +
+                            targetip6Address[12].ToString("X2") + targetip6Address[13].ToString("X2") + ":" +
+                            targetip6Address[14].ToString("X2") + targetip6Address[15].ToString("X2");
+                    }
                     if (clusterType == 1)
                     {
                         //cmode then display the adapter used

@@ -25,7 +25,7 @@ namespace galdalor
 
             try
             {
-                ManagementObjectCollection objColl = GetWmiObjects("wmi", "MPIO_REGISTERED_DSM");
+                using ManagementObjectCollection objColl = GetWmiObjects("wmi", "MPIO_REGISTERED_DSM");
                 foreach (ManagementObject mObj in objColl)
                 {
                     ManagementBaseObject[] DsmParams = (ManagementBaseObject[])Utility.GetPropertyValue<ManagementBaseObject[]>(mObj, "DsmParameters");
@@ -63,7 +63,7 @@ namespace galdalor
                 try
                 {
                     WriteVerbose("Obtaining Ontapdsm parameters");
-                    ManagementObjectCollection objRegColl = GetWmiObjects("wmi", "ONTAPDSM");
+                    using ManagementObjectCollection objRegColl = GetWmiObjects("wmi", "ONTAPDSM");
                     foreach (ManagementObject obj in objRegColl)
                     {
                         mngobj = obj;

@@ -135,6 +135,8 @@ namespace galdalor
                                 WriteVerbose("ONTAPDSM_LUNINFO objects " + lunResults.Count);
                                 foreach (ManagementObject lun_info in lunResults)
                                 {
+                                    mediaobject = null;
+                                    diskObject = null;
                                     if (lun_info != null)
                                     {
                                         String serialNumber = Utility.GetPropertyValue<String>(lun_info, "SerialNumber"); 
@@ -554,7 +556,7 @@ namespace galdalor
                 //Start the UNMAP process
                 try
                 {
-                    Process.Start(startinfo);
+                    Process.Start(startinfo)?.Dispose();
                 }
                 catch (Exception e)
                 {
@@ -601,9 +603,10 @@ namespace galdalor
                             {
                                 ManagementObjectResults = GetWmiObjects("wmi", "ONTAPDSM_LUNINFO", "SerialNumber", serialNumber1);
                             }
-                            catch
+                            catch (Exception e)
                             {
                                 // this is an error because there is a disk id, but not lun info
+                                WriteError(new ErrorRecord(e, "LUN information for " + disk + " not found", ErrorCategory.ObjectNotFound, this));
                                 continue;
                             }
                         }

@@ -99,7 +99,7 @@ namespace galdalor
                             }
 
                             string wmi_disk = "\\\\\\\\.\\\\PHYSICALDRIVE" + Regex.Match(disk, @"disk(?<1>\d+)$", RegexOptions.IgnoreCase).Groups[1].ToString();
-                            ManagementObjectCollection Diskobjects = GetWmiObjects("CIMV2", "Win32_DiskDrive", "DeviceID", wmi_disk);
+                            using ManagementObjectCollection Diskobjects = GetWmiObjects("CIMV2", "Win32_DiskDrive", "DeviceID", wmi_disk);
                             if (Diskobjects.Count == 0)
                             {
                                 ThrowTerminatingError(new ErrorRecord(new Exception("Specified " + disk + " not found"), "Specified " + disk + " not found", ErrorCategory.InvalidArgument, this));
@@ -127,7 +127,7 @@ namespace galdalor
                             }
 
                             string wmi_disk = "\\\\\\\\.\\\\PHYSICALDRIVE" + Regex.Match(disk, @"disk(?<1>\d+)$", RegexOptions.IgnoreCase).Groups[1].ToString();
-                            ManagementObjectCollection Diskobjects = GetWmiObjects("CIMV2", "Win32_DiskDrive", "DeviceID", wmi_disk);
+                            using ManagementObjectCollection Diskobjects = GetWmiObjects("CIMV2", "Win32_DiskDrive", "DeviceID", wmi_disk);
                             if (Diskobjects.Count == 0)
                             {
                                 ThrowTerminatingError(new ErrorRecord(new Exception("Specified " + disk + " not found"), "Specified " + disk + " not found", ErrorCategory.InvalidArgument, this));

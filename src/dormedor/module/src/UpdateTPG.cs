@@ -48,7 +48,7 @@ namespace galdalor
                                 else
                                 {
                                     string wmi_disk = "\\\\\\\\.\\\\PHYSICALDRIVE" + Regex.Match(disk, @"disk(?<1>\d+)$", RegexOptions.IgnoreCase).Groups[1].ToString();
-                                    ManagementObjectCollection Diskobjects = GetWmiObjects("CIMV2", "Win32_DiskDrive", "DeviceID", wmi_disk);
+                                    using ManagementObjectCollection Diskobjects = GetWmiObjects("CIMV2", "Win32_DiskDrive", "DeviceID", wmi_disk);
                                     if (Diskobjects.Count == 0)
                                     {
                                         WriteError(new ErrorRecord(new Exception("Specified " + disk + " not found"), "Specified " + disk + " not found", ErrorCategory.InvalidArgument, this));
@@ -71,7 +71,7 @@ namespace galdalor
                     {
                         if (Force || ShouldContinue("Are you sure you want to perform the operation?", "The command modifies the Load balance policy for all the Disks managed by ONTAP DSM"))
                         {
-                            ManagementObjectCollection Diskobjects = GetWmiObjects("CIMV2", "Win32_DiskDrive");
+                            using ManagementObjectCollection Diskobjects = GetWmiObjects("CIMV2", "Win32_DiskDrive");
                             foreach (ManagementObject obj in Diskobjects)
                             {
                                 string diskname = "Disk" + Regex.Match(Utility.GetPropertyValue<string>(obj, "DeviceID"), @"PHYSICALDRIVE(?<1>\d+)$", RegexOptions.IgnoreCase).Groups[1].ToString();
@@ -90,7 +90,7 @@ namespace galdalor
         {
             uint reptype = 0x20000000;
             string SerialNumber = Utility.GetPropertyValue<string>(diskobject, "SerialNumber");
-            ManagementObjectCollection LUNObject = GetWmiObjects("wmi", "ONTAPDSM_LUNINFO", "SerialNumber", SerialNumber);
+            using ManagementObjectCollection LUNObject = GetWmiObjects("wmi", "ONTAPDSM_LUNINFO", "SerialNumber", SerialNumber);
             string Model = Utility.GetPropertyValue<string>(diskobject, "Model");
             if (string.IsNullOrEmpty(Model))
                 return;
