@@ -28,7 +28,7 @@ namespace galdalor
                 using ManagementObjectCollection objColl = GetWmiObjects("wmi", "MPIO_REGISTERED_DSM");
                 foreach (ManagementObject mObj in objColl)
                 {
-                    ManagementBaseObject[] DsmParams = (ManagementBaseObject[])Utility.GetPropertyValue<ManagementBaseObject[]>(mObj, "DsmParameters");
+                    ManagementBaseObject[] DsmParams = Utility.GetPropertyValue<ManagementBaseObject[]>(mObj, "DsmParameters");
                     WriteVerbose("Obtaining Ontapdsm MPIO parameters");
                     foreach (ManagementBaseObject mObjElems in DsmParams)
                     {

@@ -171,8 +171,8 @@ namespace galdalor
 
                                         if (mediaobject != null)
                                         {
-                                            String physicalDisk = "\\\\.\\PHYSICALDRIVE" + Regex.Match((String)Utility.GetPropertyValue<String>(mediaobject, "Tag"), @"PHYSICALDRIVE(?<1>\d+)$", RegexOptions.IgnoreCase).Groups[1];
-                                            disk = "Disk" + Regex.Match((String)Utility.GetPropertyValue<String>(mediaobject, "Tag"), @"PHYSICALDRIVE(?<1>\d+)$", RegexOptions.IgnoreCase).Groups[1];
+                                            String physicalDisk = "\\\\.\\PHYSICALDRIVE" + Regex.Match(Utility.GetPropertyValue<String>(mediaobject, "Tag"), @"PHYSICALDRIVE(?<1>\d+)$", RegexOptions.IgnoreCase).Groups[1];
+                                            disk = "Disk" + Regex.Match(Utility.GetPropertyValue<String>(mediaobject, "Tag"), @"PHYSICALDRIVE(?<1>\d+)$", RegexOptions.IgnoreCase).Groups[1];
                                             if (diskResults != null && fail_diskdrv == false)
                                             {
                                                 try

@@ -155,7 +155,7 @@ namespace galdalor
                     ThrowTerminatingError(
                         new ErrorRecord(
                             new Exception(
-                                String.Format("Invalid SerialNumber")),
+                                "Invalid SerialNumber"),
                                 "Operation failed to complete",
                             ErrorCategory.InvalidArgument, this
                         )
@@ -275,9 +275,9 @@ namespace galdalor
                                 pathError.serialNumber = srNumber;
                                 pathError.NtStatus = ntStatus.ToString("X");
                                 pathError.SrbStatus = srbStatus.ToString("X");
-                                WriteVerbose("SrbStatus: " + pathError.SrbStatus.ToString());
+                                WriteVerbose("SrbStatus: " + pathError.SrbStatus);
                                 pathError.ScsiStatus = scsiStatus.ToString("X");
-                                WriteVerbose("ScsiStatus: " + pathError.ScsiStatus.ToString());
+                                WriteVerbose("ScsiStatus: " + pathError.ScsiStatus);
                                 pathError.ticks = Utility.GetPropertyValue<ulong>(metricEntries[i], "timestamp");
                                 WriteVerbose("ticks: " + pathError.ticks);
                                 pathError.TimeStamp = new DateTime((long)ticks);

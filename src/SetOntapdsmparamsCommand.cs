@@ -117,7 +117,7 @@ namespace galdalor
             }
             set
             {
-               defaultloadbalancepolicy = (int)LBHashtable[value.ToString().ToLower()];
+               defaultloadbalancepolicy = (int)LBHashtable[value.ToLower()];
                WriteVerbose("Valiue: " + value +" Default LBP: "+ defaultloadbalancepolicy);
                DLBPspecified = true;
             }

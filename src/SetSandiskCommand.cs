@@ -37,7 +37,7 @@ namespace galdalor
             }
             set
             {
-                this.lbpolicy = (int)LBHashtable[value.ToString().ToLower()];
+                this.lbpolicy = (int)LBHashtable[value.ToLower()];
             }
         }
 

@@ -292,7 +292,7 @@ namespace galdalor
                         }
                         if (!pathfound)
                         {
-                            ThrowTerminatingError(new ErrorRecord(new Exception(string.Format("Specified Path not found.", "")), "Operation failed to complete", ErrorCategory.NotSpecified, this));
+                            ThrowTerminatingError(new ErrorRecord(new Exception("Specified Path not found."), "Operation failed to complete", ErrorCategory.NotSpecified, this));
                         }
                     }
 
@@ -395,7 +395,7 @@ namespace galdalor
                     }
                     if (!pathfound)
                     {
-                        ThrowTerminatingError(new ErrorRecord(new Exception(string.Format("Specified Path not found.", "")), "Operation failed to complete", ErrorCategory.NotSpecified, this));
+                        ThrowTerminatingError(new ErrorRecord(new Exception("Specified Path not found."), "Operation failed to complete", ErrorCategory.NotSpecified, this));
                     }
                 }
             }

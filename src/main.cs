@@ -50,11 +50,11 @@ namespace galdalor
         {
             get
             {
-                return (SwitchParameter)force;
+                return force;
             }
             set
             {
-                force = (bool)value;
+                force = value;
             }
         }
 
