@@ -95,7 +95,7 @@ namespace galdalor
                                 }
                                 if (match == true)
                                 {
-                                    ManagementBaseObject outParams = obj.InvokeMethod("ClearCounters", null, null);
+                                    obj.InvokeMethod("ClearCounters", null, null);
                                 }
                             }
                         }
@@ -106,7 +106,7 @@ namespace galdalor
                     ManagementObjectCollection objColl = GetWmiObjects("wmi", "ONTAPDSM_LUNINFO");
                     foreach (ManagementObject obj in objColl)
                     {
-                        ManagementBaseObject outParams = obj.InvokeMethod("ClearCounters", null, null);
+                        obj.InvokeMethod("ClearCounters", null, null);
                     }
                 }
             }

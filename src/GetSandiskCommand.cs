@@ -523,8 +523,7 @@ namespace galdalor
         /// </summary>
         private string GenerateDummyStringId()
         {
-            String diskId = null;
-            diskId = "Disk" + diskNum;
+            String diskId = "Disk" + diskNum;
             diskNum--;
             return (diskId);
         }
@@ -591,17 +590,16 @@ namespace galdalor
                 {
                     foreach (ManagementObject curItem in physMediaResults)
                     {
-                        String serialNumber1 = null;
-                        serialNumber1 = Utility.GetPropertyValue<String>(curItem, "SerialNumber");
+                        String serialNumber = Utility.GetPropertyValue<String>(curItem, "SerialNumber");
 
-                        ManagementObjectCollection diskResults1 = GetWmiObjects("CIMV2", "Win32_DiskDrive", "DeviceID", physicalDisk);
-                        WriteVerbose("Got Win32_DiskDrive object. Count = " + diskResults1.Count);
+                        ManagementObjectCollection diskResults = GetWmiObjects("CIMV2", "Win32_DiskDrive", "DeviceID", physicalDisk);
+                        WriteVerbose("Got Win32_DiskDrive object. Count = " + diskResults.Count);
                         ManagementBaseObject[] mpiodrives = GetMPIOObjects();
-                        if (serialNumber1 != null)
+                        if (serialNumber != null)
                         {
                             try
                             {
-                                ManagementObjectResults = GetWmiObjects("wmi", "ONTAPDSM_LUNINFO", "SerialNumber", serialNumber1);
+                                ManagementObjectResults = GetWmiObjects("wmi", "ONTAPDSM_LUNINFO", "SerialNumber", serialNumber);
                             }
                             catch (Exception e)
                             {
@@ -616,12 +614,12 @@ namespace galdalor
                         {
                             DiskAttributes DiskAttributes = new DiskAttributes();
                             
-                            foreach (ManagementObject diskObject in diskResults1)
+                            foreach (ManagementObject diskObject in diskResults)
                             {
                                 foreach (ManagementObject lun_info in ManagementObjectResults)
                                 {
                                     string lunSerialNumber = Utility.GetPropertyValue<String>(lun_info, "SerialNumber");
-                                    if (serialNumber1.Equals(lunSerialNumber))
+                                    if (serialNumber.Equals(lunSerialNumber))
                                     {
                                         WriteVerbose("lun_object serial number " + Utility.GetPropertyValue<String>(lun_info, "SerialNumber"));
                                         UpdateDiskAttributes(disk, mpiodrives, diskObject, lun_info, DiskAttributes);

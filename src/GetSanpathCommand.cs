@@ -264,7 +264,7 @@ namespace galdalor
 
 
             uint PreferredPath = Utility.GetPropertyValue<uint>(DSM_Path, "PreferredPath");
-            path.Preferred = (PreferredPath == 1) ? true : false;
+            path.Preferred = PreferredPath == 1;
 
             WriteVerbose("Obtaining Weight for " + path.PathId);
             path.Weight = Utility.GetPropertyValue<uint>(DSM_Path, "PathWeight");
@@ -299,8 +299,7 @@ namespace galdalor
                         WriteWarning("TargetPortGroup_Identifier Not found");
                     }
                     WriteVerbose("Obtaining TargetPortId for " + path.PathId);
-                    uint targetPortGroup = Utility.GetPropertyValue<uint>(DSM_Path, "TargetPort_Identifier");
-                    path.TargetPortId = targetPortGroup.ToString("X8");
+                    path.TargetPortId = Utility.GetPropertyValue<uint>(DSM_Path, "TargetPort_Identifier").ToString("X8");
                 }
             }
             else if (ALUASupport >= 1 && ALUASupport <= 3)
@@ -345,8 +344,7 @@ namespace galdalor
                 }
                 WriteVerbose("Obtaining TargetPortId for " + path.PathId);
 
-                uint targetPortGroup = Utility.GetPropertyValue<uint>(DSM_Path, "TargetPort_Identifier");
-                path.TargetPortId = targetPortGroup.ToString("X8");
+                path.TargetPortId = Utility.GetPropertyValue<uint>(DSM_Path, "TargetPort_Identifier").ToString("X8");
             }
             else if (PrimaryPath == 1)
             {
@@ -381,8 +379,7 @@ namespace galdalor
             if (path.Protocol == "FC")
             {
                 string TargetAdapterName = Utility.GetPropertyValue<string>(ontapdsmpath, "TargetAdapterName");
-                byte[] TargetFcpPortname = new byte[] { };
-                TargetFcpPortname = Utility.GetPropertyValue<byte[]>(ontapdsmpath, "TargetFcpPortname");
+                byte[] TargetFcpPortname = Utility.GetPropertyValue<byte[]>(ontapdsmpath, "TargetFcpPortname");
                 String lifString = clusterType == 1 ? " Lif" : " Slot";
 
                 path.TargetAdapter =

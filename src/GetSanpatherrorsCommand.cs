@@ -188,7 +188,6 @@ namespace galdalor
             uint ntStatus = 0;
             uint scsiStatus = 0;
             byte srbStatus = 0;
-            ulong ticks =0;
             ErrorCatagory errorType = ErrorCatagory.Other;
 
             moc = GetWmiObjects("wmi", "ONTAPDSM_LUNINFO", "SerialNumber", srNumber);
@@ -272,7 +271,6 @@ namespace galdalor
                                 PathErrorAttributes pathError = new PathErrorAttributes();
                                 pathError.serialNumber = srNumber;
                                 pathError.pathId = Utility.GetPropertyValue<uint>(path, "PathId").ToString("X8");
-                                pathError.serialNumber = srNumber;
                                 pathError.NtStatus = ntStatus.ToString("X");
                                 pathError.SrbStatus = srbStatus.ToString("X");
                                 WriteVerbose("SrbStatus: " + pathError.SrbStatus);
@@ -280,7 +278,6 @@ namespace galdalor
                                 WriteVerbose("ScsiStatus: " + pathError.ScsiStatus);
                                 pathError.ticks = Utility.GetPropertyValue<ulong>(metricEntries[i], "timestamp");
                                 WriteVerbose("ticks: " + pathError.ticks);
-                                pathError.TimeStamp = new DateTime((long)ticks);
 
                                 using PerformanceCounter upTime = new PerformanceCounter("System", "System Up Time");
                                 upTime.NextValue();

@@ -56,8 +56,7 @@ namespace galdalor
                         {
                             foreach (string diskname in disks)
                             {
-                                bool isValid;
-                                isValid = ValidateDisk(diskname);
+                                bool isValid = ValidateDisk(diskname);
                                 if (!isValid)
                                 {
                                     WriteError(new ErrorRecord(new Exception("Specified " + diskname + " not valid"), "Specified " + diskname + " not valid", ErrorCategory.InvalidArgument, this));
