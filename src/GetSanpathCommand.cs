@@ -276,7 +276,7 @@ namespace galdalor
             uint ALUASupport = Utility.GetPropertyValue<uint>(DSM_Path, "ALUASupport");
             uint PrimaryPath = Utility.GetPropertyValue<uint>(DSM_Path, "PrimaryPath");
 
-            if (ALUASupport == 0 || LBPolicy == 1 || LBPolicy == 5 || LBPolicy == 7)
+            if (ALUASupport == 0 || LBPolicy == (uint)LBPOLICIES.DSM_LB_FAILOVER || LBPolicy == (uint)LBPOLICIES.DSM_LB_WEIGHTED_PATHS || LBPolicy == (uint)LBPOLICIES.DSM_LB_VENDOR_SPECIFIC)
             {
                 if (PrimaryPath == 1)
                 {
@@ -454,7 +454,7 @@ namespace galdalor
                     path.OperationalState = AdminStats[Utility.GetPropertyValue<byte>(ontapdsmpath, "PathState")];
                 }
                 else if (((ALUASupport == 0)
-                    || (LBPolicy == 1 || LBPolicy == 5 || LBPolicy == 7))
+                    || (LBPolicy == (uint)LBPOLICIES.DSM_LB_FAILOVER || LBPolicy == (uint)LBPOLICIES.DSM_LB_WEIGHTED_PATHS || LBPolicy == (uint)LBPOLICIES.DSM_LB_VENDOR_SPECIFIC))
                     && (AdminStats[Utility.GetPropertyValue<byte>(ontapdsmpath, "PathState")] == "Active"
                     || AdminStats[Utility.GetPropertyValue<byte>(ontapdsmpath, "PathState")] == "Passive")) //for legacy platform
                 {

@@ -386,7 +386,7 @@ namespace galdalor
                 {
                     if (DLBPspecified)
                     {
-                        if (defaultloadbalancepolicy < 1 || defaultloadbalancepolicy > 7)
+                        if (defaultloadbalancepolicy < (int)LBPOLICIES.DSM_LB_FAILOVER || defaultloadbalancepolicy > (int)LBPOLICIES.DSM_LB_VENDOR_SPECIFIC)
                         {
                             if (defaultloadbalancepolicy != 8)
                             {

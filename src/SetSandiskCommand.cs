@@ -140,7 +140,7 @@ namespace galdalor
                    {
                        WriteVerbose("Current Policy " + Utility.GetPropertyValue<uint>(lbpolicy, "LoadBalancePolicy"));
                        WriteVerbose("New Policy " + this.lbpolicy);
-                       if (this.lbpolicy == 1 || this.lbpolicy == 5 || this.lbpolicy == 8)
+                       if (this.lbpolicy == (int)LBPOLICIES.DSM_LB_FAILOVER || this.lbpolicy == (int)LBPOLICIES.DSM_LB_WEIGHTED_PATHS || this.lbpolicy == 8)
                        {
 
                            ManagementBaseObject[] DsmPaths = Utility.GetPropertyValue<ManagementBaseObject[]>(lbpolicy, "DSM_Paths");
