@@ -69,12 +69,12 @@ namespace galdalor
                             {
                                 objColl = GetWmiObjects("wmi", "ONTAPDSM_LUNINFO", "InstanceName", InstanceName);
                             }           
-                            string Vendor = Utility.GetPropertyValue<string>(objDrive, "Model");
-                            if (String.IsNullOrEmpty(Vendor))
+                            string Model = Utility.GetPropertyValue<string>(objDrive, "Model");
+                            if (String.IsNullOrEmpty(Model))
                             {
                                 continue;
                             }
-                            if (objColl.Count == 0 && Regex.IsMatch(Vendor, @"GALDALOR\s+", RegexOptions.IgnoreCase))
+                            if (objColl.Count == 0 && Regex.IsMatch(Model, @"GALDALOR\s+", RegexOptions.IgnoreCase))
                             {
                                 WriteError(new ErrorRecord(new Exception("Specified " + d + " not claimed by ONTAP DSM"),
                                     "Specified " + d + " not claimed by ONTAP DSM",

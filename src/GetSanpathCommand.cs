@@ -239,7 +239,7 @@ namespace galdalor
             }
         }
 
-        private static readonly string[] AdminStats = new string[] {
+        private static readonly string[] PathStates = new string[] {
                                                                  "UNKnown",
                                                                  "Active",
                                                                  "Passive",
@@ -436,7 +436,7 @@ namespace galdalor
 
             WriteVerbose("Obtaining AdminState for " + path.PathId);
             try{
-                if (AdminStats[Utility.GetPropertyValue<byte>(ontapdsmpath, "PathState")] == "Disabled")
+                if (PathStates[Utility.GetPropertyValue<byte>(ontapdsmpath, "PathState")] == "Disabled")
                 {
                     path.AdminState = "Disabled";
                 }
@@ -445,21 +445,21 @@ namespace galdalor
                     path.AdminState = "Enabled";
 
                 }
-                if (AdminStats[Utility.GetPropertyValue<byte>(ontapdsmpath, "PathState")] != "Disabled" &&
-                    AdminStats[Utility.GetPropertyValue<byte>(ontapdsmpath, "PathState")] != "Active" &&
-                    AdminStats[Utility.GetPropertyValue<byte>(ontapdsmpath, "PathState")] != "Passive" &&
-                    AdminStats[Utility.GetPropertyValue<byte>(ontapdsmpath, "PathState")] != "UNKnown")
+                if (PathStates[Utility.GetPropertyValue<byte>(ontapdsmpath, "PathState")] != "Disabled" &&
+                    PathStates[Utility.GetPropertyValue<byte>(ontapdsmpath, "PathState")] != "Active" &&
+                    PathStates[Utility.GetPropertyValue<byte>(ontapdsmpath, "PathState")] != "Passive" &&
+                    PathStates[Utility.GetPropertyValue<byte>(ontapdsmpath, "PathState")] != "UNKnown")
                 {
                     WriteVerbose("Updating OperationState for " + path.PathId);
-                    path.OperationalState = AdminStats[Utility.GetPropertyValue<byte>(ontapdsmpath, "PathState")];
+                    path.OperationalState = PathStates[Utility.GetPropertyValue<byte>(ontapdsmpath, "PathState")];
                 }
                 else if (((ALUASupport == 0)
                     || (LBPolicy == (uint)LBPOLICIES.DSM_LB_FAILOVER || LBPolicy == (uint)LBPOLICIES.DSM_LB_WEIGHTED_PATHS || LBPolicy == (uint)LBPOLICIES.DSM_LB_VENDOR_SPECIFIC))
-                    && (AdminStats[Utility.GetPropertyValue<byte>(ontapdsmpath, "PathState")] == "Active"
-                    || AdminStats[Utility.GetPropertyValue<byte>(ontapdsmpath, "PathState")] == "Passive")) //for legacy platform
+                    && (PathStates[Utility.GetPropertyValue<byte>(ontapdsmpath, "PathState")] == "Active"
+                    || PathStates[Utility.GetPropertyValue<byte>(ontapdsmpath, "PathState")] == "Passive")) //for legacy platform
                 {
                     WriteVerbose("Updating OperationState for " + path.PathId);
-                    path.OperationalState = AdminStats[Utility.GetPropertyValue<byte>(ontapdsmpath, "PathState")];
+                    path.OperationalState = PathStates[Utility.GetPropertyValue<byte>(ontapdsmpath, "PathState")];
                 }
 
             } catch{

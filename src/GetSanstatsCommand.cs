@@ -59,8 +59,8 @@ namespace galdalor
                         }
                         else
                         {
-                            string deviceIds = "\\\\\\\\.\\\\PHYSICALDRIVE" + Regex.Match(disk, @"disk(?<1>\d+)$", RegexOptions.IgnoreCase).Groups[1].ToString();
-                            ManagementObjectCollection drives = GetWmiObjects("CIMV2", "Win32_DiskDrive", "DeviceID", deviceIds );
+                            string deviceId = "\\\\\\\\.\\\\PHYSICALDRIVE" + Regex.Match(disk, @"disk(?<1>\d+)$", RegexOptions.IgnoreCase).Groups[1].ToString();
+                            ManagementObjectCollection drives = GetWmiObjects("CIMV2", "Win32_DiskDrive", "DeviceID", deviceId );
 
                             if (drives.Count == 0)
                             {

@@ -64,14 +64,14 @@ namespace galdalor
                                 else
                                 {
                                     string WMIDeviceID = @"\\\\.\\PHYSICALDRIVE" + Regex.Match(diskname, @"disk(?<1>\d+)$", RegexOptions.IgnoreCase).Groups[1];
-                                    ManagementObjectCollection wmidrivers = GetWmiObjects("CIMV2", "Win32_DiskDrive", "DeviceID", WMIDeviceID);
-                                    if (wmidrivers.Count == 0)
+                                    ManagementObjectCollection wmidrives = GetWmiObjects("CIMV2", "Win32_DiskDrive", "DeviceID", WMIDeviceID);
+                                    if (wmidrives.Count == 0)
                                     {
                                         WriteError(new ErrorRecord(new Exception("Specified " + diskname + " not found"), "Specified " + diskname + " not found", ErrorCategory.InvalidArgument, this));
                                     }
                                     else
                                     {
-                                        foreach (ManagementObject drive in wmidrivers)
+                                        foreach (ManagementObject drive in wmidrives)
                                         {
                                             SetLBPolicy(diskname, drive);
                                         }

@@ -88,7 +88,7 @@ namespace galdalor
         }
         private void UpdateRTPG(string disk, ManagementObject diskobject)
         {
-            uint reptype = 0x20000000;
+            uint returnCode = 0x20000000;
             string SerialNumber = Utility.GetPropertyValue<string>(diskobject, "SerialNumber");
             using ManagementObjectCollection LUNObject = GetWmiObjects("wmi", "ONTAPDSM_LUNINFO", "SerialNumber", SerialNumber);
             string Model = Utility.GetPropertyValue<string>(diskobject, "Model");
@@ -108,8 +108,8 @@ namespace galdalor
                     inParams["DsmID"] = Utility.GetPropertyValue<uint>(entry, "DsmId");
                     WriteVerbose("Updating Target Portal Group for " + disk);
                     ManagementBaseObject outParams = LUN.InvokeMethod("UpdateRTPG", inParams, null);
-                    reptype = (uint)outParams["ReturnCode"];
-                    if (reptype == 0x20000000)
+                    returnCode = (uint)outParams["ReturnCode"];
+                    if (returnCode == 0x20000000)
                         break;
                 }
             }
